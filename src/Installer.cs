@@ -187,7 +187,7 @@ namespace DravoTix
                 {
                     uninstallKey.SetValue(
                         "DisplayName",
-                        "DorreTec" + ((phase==ReleasePhase.pruduction)?"":$" {phase}"),
+                        "DorreTec" + ((phase==ReleasePhase.Produktion)?"":$" {phase}"),
                         RegistryValueKind.String);
                     uninstallKey.SetValue(
                         "Publisher",
@@ -420,7 +420,7 @@ namespace DravoTix
 
                 return true;
             }
-            catch
+            catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
             {
                 return false;
             }

@@ -248,8 +248,7 @@ namespace DravoTix
 
         /// <summary>
         /// Runs uninstall, install or update on the progress page and then shows the finish page,
-        /// restarts elevated or relaunches the application. Returns Unbekannt when nothing went
-        /// wrong.
+        /// restarts elevated or relaunches the application. Returns OK when nothing went wrong.
         /// </summary>
         private async Task<InstallationsFehler> StartInstallationAsync(string path, InstallMode installMode)
         {
@@ -277,8 +276,7 @@ namespace DravoTix
             var installationTokenSource = _installCancellationTokenSource;
             var installationToken = installationTokenSource.Token;
 
-            // Unbekannt doubles as the success value: it stays unchanged when the operation
-            // reports no error.
+            // Unbekannt stays when no operation ran or the run was cancelled.
             InstallationsFehler error = InstallationsFehler.Unbekannt;
             try
             {
@@ -349,7 +347,7 @@ namespace DravoTix
             }
 
             // Fertig-Seite
-            if (error == InstallationsFehler.Unbekannt)
+            if (error == InstallationsFehler.OK)
             {
                 _installCancellationTokenSource?.Dispose();
                 _installCancellationTokenSource = null;

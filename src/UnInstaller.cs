@@ -145,7 +145,7 @@ namespace DravoTix
                 });
                 return InstallationsFehler.OK;
             }
-            catch
+            catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
             {
                 return InstallationsFehler.Unbekannt;
             }

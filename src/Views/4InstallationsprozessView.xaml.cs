@@ -16,7 +16,7 @@ namespace DravoTix.Views
         }
 
         /// <summary>
-        /// Any result other than keiner shows the error notice; the result is returned either way.
+        /// Any result other than OK shows the error notice; the result is returned either way.
         /// </summary>
         public async Task<InstallationsFehler> install(string path, InstallMode installMode, ReleasePhase phase, CancellationToken token, bool desktopIcon, bool startMenueIcon)
         {
@@ -26,7 +26,7 @@ namespace DravoTix.Views
 
             InstallationsFehler fehler = await installer.installAsync(path, getProgress(), installMode, phase, token, desktopIcon, startMenueIcon);
 
-            if (fehler != InstallationsFehler.keiner)
+            if (fehler != InstallationsFehler.OK)
             {
                 ShowError("Installation fehlgeschlagen");
             }
@@ -51,7 +51,7 @@ namespace DravoTix.Views
 
             InstallationsFehler fehler = await installer.unInstallAsync(path, getProgress(), installMode!.Value, token);
 
-            if (fehler != InstallationsFehler.keiner)
+            if (fehler != InstallationsFehler.OK)
             {
                 ShowError("Deinstallation fehlgeschlagen");
             }
