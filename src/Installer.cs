@@ -457,6 +457,11 @@ namespace DravoTix
 
         public static Manifest? readManifestFile(string path)
         {
+            if (!File.Exists(Path.Combine(path, "Manifest.json")))
+            {
+                return null;
+            }
+
             var manifest = JsonSerializer.Deserialize<Manifest>(File.ReadAllText(Path.Combine(path, "Manifest.json")));
             if (manifest == null)
             {

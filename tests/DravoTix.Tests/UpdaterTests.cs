@@ -52,4 +52,13 @@ public class UpdaterTests
         Assert.Equal(["/Beta/Manifest.json.zip"], server.anfragen);
         Assert.False(Directory.Exists(Stuff.tempPath));
     }
+
+    [Fact]
+    public async Task Update_OrdnerOhneInstallation_IstUngueltigesVerzeichnis()
+    {
+        using var server = new TestServer();
+
+        Assert.Equal(InstallationsFehler.ungueltigesVerzeichnis, await update(Directory.CreateDirectory(server.ordner("leer")).FullName));
+        Assert.Empty(server.anfragen);
+    }
 }
