@@ -596,9 +596,9 @@ namespace DravoTix
                 // the installation folder removed once the setup no longer runs from it.
                 Close();
 
-                if (installType.isUnInstall && installPfad != "")
+                if (installType.isUnInstall && _ordnerAuswahlView!.TargetFolder != "")
                 {
-                    UnInstaller.createBat(installPfad);
+                    UnInstaller.createBat(_ordnerAuswahlView.TargetFolder);
                 }
                 return;
             }

@@ -30,8 +30,7 @@ namespace DravoTix
 
         /// <summary>
         /// Fills in the signing and release paths for known machines and returns true only if all
-        /// five exist. On other machines the empty paths become the working directory, which fails
-        /// the file checks.
+        /// five exist. On other machines the empty paths stay empty, which fails the file checks.
         /// </summary>
         public static bool init()
         {
@@ -55,12 +54,12 @@ namespace DravoTix
             }
 
             // Every path is made absolute and loses its trailing separators, so later Path.Combine
-            // calls and comparisons see one form.
-            artifactSigningPath = Path.GetFullPath(artifactSigningPath).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
-            artifactSigningJSONPath = Path.GetFullPath(artifactSigningJSONPath).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
-            releasePath = Path.GetFullPath(releasePath).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
-            includePath = Path.GetFullPath(includePath).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
-            signtoolPath = Path.GetFullPath(signtoolPath).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+            // calls and comparisons see one form; an empty path stays empty.
+            artifactSigningPath = normalizePath(artifactSigningPath);
+            artifactSigningJSONPath = normalizePath(artifactSigningJSONPath);
+            releasePath = normalizePath(releasePath);
+            includePath = normalizePath(includePath);
+            signtoolPath = normalizePath(signtoolPath);
 
             if (!Path.Exists(artifactSigningPath))
             {
@@ -154,10 +153,11 @@ namespace DravoTix
             process.StartInfo.RedirectStandardError = true;
             process.StartInfo.CreateNoWindow = true;
             process.Start();
-            // Standard output is read to the end before standard error, so a process that fills
-            // the error pipe first can block here.
+            // Standard error is read in the background while standard output is read to the end,
+            // so a process that fills the error pipe first cannot block here.
+            Task<string> errorTask = process.StandardError.ReadToEndAsync();
             string output = process.StandardOutput.ReadToEnd();
-            string errorOutput = process.StandardError.ReadToEnd();
+            string errorOutput = errorTask.Result;
             process.WaitForExit();
             System.Console.WriteLine(output);
             if (!string.IsNullOrEmpty(errorOutput))

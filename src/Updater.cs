@@ -72,7 +72,7 @@ namespace DravoTix
                     }
                 , item.path, cancellationToken))
                     return InstallationsFehler.keinInternet;
-                if (datei < 4 || (datei < ges - 4))
+                if (datei < 4 || (datei > ges - 4))
                     Console.WriteLine($"Datei {datei}/{ges} heruntergeladen: {item.path}");
                 if (!await Installer.VerifyDownloadedFile(item, cancellationToken))
                     return InstallationsFehler.keinInternet;
@@ -95,7 +95,7 @@ namespace DravoTix
             if (!Installer.moveFile("Manifest.json", installationsVerzeichnis))
                 return InstallationsFehler.keineSchreibrechte;
             Directory.Delete(Stuff.tempPath, true);
-            if (!Installer.RegisterInWindowsApps(installMode, ReleasePhase.Produktion, installationsVerzeichnis, true))
+            if (!Installer.RegisterInWindowsApps(installMode, manifest.phase, installationsVerzeichnis, true))
                 return InstallationsFehler.keineSchreibrechte;
             Console.WriteLine("Update abgeschlossen. Neue Version: " + manifestServer.appVersion);
             return InstallationsFehler.OK;

@@ -181,15 +181,15 @@ public partial class OrdnerAuswahlView : UserControl
         string userProfilePath = NormalizePath(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile));
         string desktopPath = NormalizePath(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory));
         string downloadsPath = NormalizePath(Path.Combine(userProfilePath, "Downloads"));
-        // GetTempPath ends with a separator, which NormalizePath trims, so the later prefix test
-        // also matches siblings such as "…\Temp2".
+        // GetTempPath ends with a separator, which NormalizePath trims; the separator is appended
+        // again for the prefix test, so siblings such as "…\Temp2" do not match.
         string tempPath = NormalizePath(Path.GetTempPath());
 
         // A path equal to its own drive root counts as blocked, so "C:\" or "D:\" is rejected.
         // Windows and System folders are blocked with every subfolder; the profile, desktop and
         // Downloads only as exact matches, so their subfolders pass.
         return
-            normalizedPath == NormalizePath(Path.GetPathRoot(normalizedPath) ?? string.Empty) ||
+            normalizedPath == Path.GetPathRoot(normalizedPath) ||
             normalizedPath == windowsPath ||
             normalizedPath.StartsWith(windowsPath + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) ||
             normalizedPath == systemPath ||
@@ -197,7 +197,8 @@ public partial class OrdnerAuswahlView : UserControl
             normalizedPath == userProfilePath ||
             normalizedPath == desktopPath ||
             normalizedPath == downloadsPath ||
-            normalizedPath.StartsWith(tempPath, StringComparison.OrdinalIgnoreCase);
+            normalizedPath == tempPath ||
+            normalizedPath.StartsWith(tempPath + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
     }
 
     private static bool IsLikelyProtectedPath(string path)

@@ -103,6 +103,15 @@ public class InstallerTests
         Assert.Equal(["gut.dll"], Installer.readManifestFile(Stuff.tempPath)!.files.Select(d => d.path));
     }
 
+    /// <summary>
+    /// This machine is none of the two named in Stuff.init, so its paths stay empty.
+    /// </summary>
+    [Fact]
+    public void Init_UnbekannterRechner_GibtFalse()
+    {
+        Assert.False(Stuff.init());
+    }
+
     [Fact]
     public void HasWriteAccessToInstallDirectory_LeererPfadNeinNeuerOrdnerJa()
     {
