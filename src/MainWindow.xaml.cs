@@ -99,7 +99,7 @@ namespace DravoTix
         /// Every argument the parser does not recognise is appended in quotes, so the relaunched
         /// application receives this flag followed by the setup's unknown arguments.
         /// </summary>
-        private string startPatameter = "--isUpdated";
+        private string startParameter = "--isUpdated";
 
         public MainWindow()
         {
@@ -514,16 +514,16 @@ namespace DravoTix
                         startMenueIcon = true;
                         break;
                     case "--releasePhase":
-                        if (i + 1 >= args.Length || !Enum.TryParse<ReleasePhase>(args[i + 1], true, out var phasel))
+                        if (i + 1 >= args.Length || !Enum.TryParse<ReleasePhase>(args[i + 1], true, out var releasePhase))
                         {
                             break;
                         }
 
-                        phase = phasel;
+                        phase = releasePhase;
                         i++;
                         break;
                     default:
-                        startPatameter += " \"" + args[i] + "\"";
+                        startParameter += " \"" + args[i] + "\"";
                         break;
                 }
             }
@@ -563,7 +563,7 @@ namespace DravoTix
                     FileName = executablePath,
                     WorkingDirectory = path,
                     UseShellExecute = true,
-                    Arguments = startPatameter
+                    Arguments = startParameter
                 });
             }
             catch

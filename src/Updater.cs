@@ -33,11 +33,11 @@ namespace DravoTix
                 // path with the same version. Files that exist only on the server are always
                 // downloaded.
                 item.upload = true;
-                foreach (var item1 in manifest.files)
+                foreach (var lokaleDatei in manifest.files)
                 {
-                    if (item1.path == item.path)
+                    if (lokaleDatei.path == item.path)
                     {
-                        if (item1.version != item.version)
+                        if (lokaleDatei.version != item.version)
                             break;
                         item.upload = false;
                         break;

@@ -47,9 +47,9 @@ namespace DravoTix.Views
                 return InstallationsFehler.nichtInstalliert;
             }
 
-            UnInstaller installer = new UnInstaller();
+            UnInstaller unInstaller = new UnInstaller();
 
-            InstallationsFehler fehler = await installer.unInstallAsync(path, getProgress(), installMode!.Value, token);
+            InstallationsFehler fehler = await unInstaller.unInstallAsync(path, getProgress(), installMode!.Value, token);
 
             if (fehler != InstallationsFehler.OK)
             {
