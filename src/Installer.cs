@@ -101,7 +101,7 @@ namespace DravoTix
                 }
             }
 
-            if (!moveFile("Manifest.json", installationsVerzeichnis))
+            if (!moveFile(Manifest.dateiName, installationsVerzeichnis))
             {
                 return InstallationsFehler.keineSchreibrechte;
             }
@@ -447,7 +447,7 @@ namespace DravoTix
 
         public static async Task<Manifest?> downloadManifest(ReleasePhase phase, CancellationToken cancellationToken)
         {
-            if (!await downloadDatei(phase, null, "Manifest.json", cancellationToken))
+            if (!await downloadDatei(phase, null, Manifest.dateiName, cancellationToken))
             {
                 return null;
             }
@@ -457,12 +457,12 @@ namespace DravoTix
 
         public static Manifest? readManifestFile(string path)
         {
-            if (!File.Exists(Path.Combine(path, "Manifest.json")))
+            if (!File.Exists(Path.Combine(path, Manifest.dateiName)))
             {
                 return null;
             }
 
-            var manifest = JsonSerializer.Deserialize<Manifest>(File.ReadAllText(Path.Combine(path, "Manifest.json")));
+            var manifest = JsonSerializer.Deserialize<Manifest>(File.ReadAllText(Path.Combine(path, Manifest.dateiName)));
             if (manifest == null)
             {
                 return null;

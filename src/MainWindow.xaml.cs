@@ -273,8 +273,7 @@ namespace DravoTix
             // Each run gets a fresh token source, since a cancelled source cannot be reset.
             _installCancellationTokenSource?.Dispose();
             _installCancellationTokenSource = new CancellationTokenSource();
-            var installationTokenSource = _installCancellationTokenSource;
-            var installationToken = installationTokenSource.Token;
+            var installationToken = _installCancellationTokenSource.Token;
 
             // Unbekannt stays when no operation ran or the run was cancelled.
             InstallationsFehler error = InstallationsFehler.Unbekannt;

@@ -92,7 +92,7 @@ namespace DravoTix
             }
             // The manifest is moved last, so it records the new versions only after every file has
             // been moved.
-            if (!Installer.moveFile("Manifest.json", installationsVerzeichnis))
+            if (!Installer.moveFile(Manifest.dateiName, installationsVerzeichnis))
                 return InstallationsFehler.keineSchreibrechte;
             Directory.Delete(Stuff.tempPath, true);
             if (!Installer.RegisterInWindowsApps(installMode, manifest.phase, installationsVerzeichnis, true))

@@ -49,7 +49,7 @@ namespace DravoTix.Views
 
             UnInstaller unInstaller = new UnInstaller();
 
-            InstallationsFehler fehler = await unInstaller.unInstallAsync(path, getProgress(), installMode!.Value, token);
+            InstallationsFehler fehler = await unInstaller.unInstallAsync(path, getProgress(), installMode.Value, token);
 
             if (fehler != InstallationsFehler.OK)
             {
@@ -72,7 +72,7 @@ namespace DravoTix.Views
 
             Updater updater = new Updater();
 
-            InstallationsFehler fehler = await updater.updateAsync(path, getProgress(), installMode!.Value, token);
+            InstallationsFehler fehler = await updater.updateAsync(path, getProgress(), installMode.Value, token);
 
             return fehler;
         }
